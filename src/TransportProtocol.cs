@@ -67,21 +67,22 @@ namespace KNX_USB_Soft
             //allow unpackging only KNX-USB transaport protocol frames
             if (id != HID_REPORT_ID || pid != PROTOCOL_ID)
                 throw new UnsuportedProtocolException(string.Format("Unsuported frame: {0}", Helpers.GetByteArrayHexString(frame)));
-            // A counter mismatch throws before the stored counter is updated, so the next frame is
-            // still compared with the last accepted one.
+            // The counter is stored before the check, also when it fails, so the next frame is
+            // compared with this one and the link recovers after a dropped frame.
             byte frame_cnt = frame[i++];
-            //check frame continuity
-            if (recive_frame_cnt.HasValue)
-            {
-                // The expected counter wraps from 255 to 0, e.g. after 0xFF the next frame must
-                // carry 0x00.
-                byte expected_cnt = (byte)(((recive_frame_cnt + 1) & 0xFF));
-                if (frame_cnt != expected_cnt)
-                    throw new ProtocolErrorException(string.Format("Dropped HID frame: frame_cnt = {0} expected_cnt = {1} ", frame_cnt, expected_cnt));
-            }
+            byte? last_frame_cnt = recive_frame_cnt;
             // The counter is stored even on the first frame, which is accepted without a check
             // because nothing came before it.
             recive_frame_cnt = frame_cnt;
+            //check frame continuity
+            if (last_frame_cnt.HasValue)
+            {
+                // The expected counter wraps from 255 to 0, e.g. after 0xFF the next frame must
+                // carry 0x00.
+                byte expected_cnt = (byte)(((last_frame_cnt + 1) & 0xFF));
+                if (frame_cnt != expected_cnt)
+                    throw new ProtocolErrorException(string.Format("Dropped HID frame: frame_cnt = {0} expected_cnt = {1} ", frame_cnt, expected_cnt));
+            }
 
             //unpack payload
             byte[] payload = new byte [((frame[i++]) << 8) | (frame[i++])];
