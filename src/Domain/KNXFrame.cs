@@ -186,7 +186,7 @@ namespace KNX_USB_Soft.Domain
             string prio = "";
             // Priority is bits 3 and 2 of the control byte, e.g. 0xBC >> 2 = 0x2F, & 0x03 = 3,
             // giving "Low".
-            byte r = (byte)((byte)(RawData[0] >> 2) & 0x03);
+            byte r = (byte)((RawData[0] >> 2) & 0x03);
 
             switch(r)
             {
@@ -221,8 +221,7 @@ namespace KNX_USB_Soft.Domain
 
             // Area and line are the two nibbles of the first address byte, e.g. 0x11 then 0x05
             // gives "1.1.5".
-            string str_address = String.Format("{0}.{1}.{2}", area, line, device);
-            return str_address;
+            return String.Format("{0}.{1}.{2}", area, line, device);
         }
 
         /// <summary>
@@ -247,8 +246,7 @@ namespace KNX_USB_Soft.Domain
 
                 // Three-level group address: 5 bits, 3 bits, then a full byte, e.g. 0x0A then 0x01
                 // gives "1/2/1".
-                string str_group_address = String.Format("{0}/{1}/{2}", group_area, group_line, group_device);
-                return str_group_address;
+                return String.Format("{0}/{1}/{2}", group_area, group_line, group_device);
             }
             else
             {
@@ -256,8 +254,7 @@ namespace KNX_USB_Soft.Domain
                 byte ind_line = GetDestinationIndividualAddressLine();
                 byte ind_device = GetDestinationIndividualAddressDevice();
 
-                string str_ind_address = String.Format("{0}.{1}.{2}",ind_area, ind_line, ind_device);
-                return str_ind_address;
+                return String.Format("{0}.{1}.{2}",ind_area, ind_line, ind_device);
             }
         }
 
@@ -296,7 +293,6 @@ namespace KNX_USB_Soft.Domain
             if (GetLength() == 0)
                 return "";
 
-            int data_start = 0;
             int data_length = GetLength();
             // Copying starts at index 7 (standard) or 8 (extended), so RawData must hold at least
             // that offset plus the length in bytes, or Array.Copy throws.
@@ -306,12 +302,12 @@ namespace KNX_USB_Soft.Domain
             if(GetFrameType() == FrameType.Standard)
             {
                 //Standard frame data starts at index 7
-                Array.Copy(RawData, 7 + data_start, data, 0, data_length);
+                Array.Copy(RawData, 7, data, 0, data_length);
             }
             else
             {
                 //Extended frame data starts at index 8
-                Array.Copy(RawData, 8 + data_start, data, 0 , data_length);
+                Array.Copy(RawData, 8, data, 0 , data_length);
             }
            
             byte[] final_data;
@@ -420,8 +416,7 @@ namespace KNX_USB_Soft.Domain
 
                 if ((apci & applied_mask) == masked_val)
                 {
-                    string match = mask.ToString();
-                    return match;
+                    return mask.ToString();
                 }
             }
           
@@ -434,8 +429,7 @@ namespace KNX_USB_Soft.Domain
 
                 if ((apci & applied_mask) == masked_val)
                 {
-                    string match = mask.ToString();
-                    return match;
+                    return mask.ToString();
                 }
             }
 
@@ -460,8 +454,7 @@ namespace KNX_USB_Soft.Domain
                 //Check for a match
                 if ((tpci & applied_mask) == masked_val)
                 {
-                    string match = mask.ToString();
-                    return match;
+                    return mask.ToString();
                 }
             }
 
@@ -476,8 +469,7 @@ namespace KNX_USB_Soft.Domain
                 //Check for a match
                 if ((tpci & applied_mask) == masked_val)
                 {
-                    string match = mask.ToString();
-                    return match;
+                    return mask.ToString();
                 }
 
 
@@ -533,11 +525,11 @@ namespace KNX_USB_Soft.Domain
             switch(type)
             {
                 case FrameType.Standard:
-                    area = (byte)((byte)(RawData[1] >> 4) & 0x0F);
+                    area = (byte)((RawData[1] >> 4) & 0x0F);
                     break;
 
                 case FrameType.Extended:
-                    area = (byte)((byte)(RawData[2] >> 4) & 0x0F);
+                    area = (byte)((RawData[2] >> 4) & 0x0F);
                     break;
             }
 
@@ -592,11 +584,11 @@ namespace KNX_USB_Soft.Domain
                 case FrameType.Standard:
                     // The top five bits give the main group and the low three bits the middle
                     // group, e.g. 0x0A >> 3 = 1 and 0x0A & 0x07 = 2.
-                    area = (byte)((byte)((RawData[3] >> 3)) & 0x1F );
+                    area = (byte)((RawData[3] >> 3) & 0x1F);
                     break;
 
                 case FrameType.Extended:
-                    area = (byte)((byte)((RawData[4] >> 3)) & 0x1F );
+                    area = (byte)((RawData[4] >> 3) & 0x1F);
                     break;
             }
 
@@ -652,11 +644,11 @@ namespace KNX_USB_Soft.Domain
             switch(type)
             {
                 case FrameType.Standard:
-                    area = (byte)((byte)((RawData[3] >> 4)) & 0x0F );
+                    area = (byte)((RawData[3] >> 4) & 0x0F);
                     break;
 
                 case FrameType.Extended:
-                    area = (byte)((byte)((RawData[4] >> 4)) & 0x0F );
+                    area = (byte)((RawData[4] >> 4) & 0x0F);
                     break;
             }
 
