@@ -40,8 +40,7 @@ namespace KNX_USB_Soft
         {
             get
             {
-                string assemblyname = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
-                return string.Format("{0}", assemblyname);
+                return System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
             }
         }
         
@@ -418,8 +417,7 @@ namespace KNX_USB_Soft
                 {
                 // Multiplying before dividing keeps whole percents. The division truncates, e.g.
                 // 1000 read out of 3000 gives 33.
-                int tmp = (int)(this.knxusb.LogDataSizeReadFromDevice)*100;
-                this.LogDataSizeReadPercent = tmp / this.knxusb.LoggedDataSize;
+                this.LogDataSizeReadPercent = this.knxusb.LogDataSizeReadFromDevice * 100 / this.knxusb.LoggedDataSize;
                 }
                 else
                 {
